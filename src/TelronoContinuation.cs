@@ -105,7 +105,7 @@ internal class ShellController : Form
                 foreach (var process in Process.GetProcessesByName("FenleRia"))
                     try
                     {
-                        if (process.Id != Environment.ProcessId && process.SessionId == Process.GetCurrentProcess().SessionId && process.MainWindowHandle != 0)
+                        if (process.Id != Environment.ProcessId && process.SessionId == Process.GetCurrentProcess().SessionId && process.MainWindowHandle != IntPtr.Zero)
                         {
                             userApplication = true;
                             break;

@@ -61,8 +61,8 @@ static class TerminalMode
        // the account belongs to this tool.
        s["created"]=true;s["sid"]=((SecurityIdentifier)new NTAccount(Environment.MachineName,Account).Translate(typeof(SecurityIdentifier))).Value;Save(s);
        TerminalSecrets.Set("L$FenleRia."+Text(s,"id"),password);
-       // The second call with level 1011 sets the password to the fixed text shown; the random one
-       // kept in the LSA secret no longer matches it from here on.
+       // Level 1011 (USER_INFO_1011) sets the account's full name «Velvilio», the profile name the
+       // enrollment and reboot texts show; the password stays the random one kept in the LSA secret.
        var p=new TerminalNative.PasswordInfo{password="Velvilio"};r=TerminalNative.Password(null,Account,1011,ref p,out _);if(r!=0)throw new Win32Exception((int)r);
        var m=new TerminalNative.Member{name=Environment.MachineName+"\\TelronoTerminal"};
        // The Users group is found by its well-known SID S-1-5-32-545 because its name depends on

@@ -209,8 +209,8 @@ static class TerminalPreflight
         // Local checks run off the calling thread; Network is awaited afterwards, so the network
         // row always comes last.
         var rows = await System.Threading.Tasks.Task.Run(Local);
-        try { await HomeTerminal.Network(); rows.Add(new Row { Name = "HTTPS Workspace", Result = "PASS", Source = "https://work.telrono.example/api/windows/release", Detail = "TLS + HTTP endpoint доступны; RDP grant не выпускался." }); }
-        catch (Exception e) { rows.Add(new Row { Name = "HTTPS Workspace", Result = "FAIL", Source = "https://work.telrono.example", Detail = Error(e) }); }
+        try { await HomeTerminal.Network(); rows.Add(new Row { Name = "HTTPS Workspace", Result = "PASS", Source = Workspace.Origin + "/api/windows/release", Detail = "TLS + HTTP endpoint доступны; RDP grant не выпускался." }); }
+        catch (Exception e) { rows.Add(new Row { Name = "HTTPS Workspace", Result = "FAIL", Source = Workspace.Origin, Detail = Error(e) }); }
         return rows;
     }
     public static async System.Threading.Tasks.Task EnsureAll()
