@@ -16,7 +16,7 @@ static class Diagnostics
   Line("Лог",()=>Log.PathName);
   Line("Установленный EXE",()=>File.Exists(Workspace.Exe)?Workspace.Exe+"; SHA-256 "+Installer.Hash(Workspace.Exe):"отсутствует ("+Workspace.Exe+")");
   Line("Ярлык",()=>File.Exists(Installer.Shortcut)?Installer.Shortcut+" → "+Installer.ShortcutTarget():"отсутствует ("+Installer.Shortcut+")");
-  Line("Протокол fenleria:",()=>{using var k=Registry.LocalMachine.OpenSubKey(Installer.Protocol+@"\shell\open\command");return k==null?"не зарегистрирован":Convert.ToString(k.GetValue(""));});
+  Line("Протокол fenleria",()=>{using var k=Registry.LocalMachine.OpenSubKey(Installer.Protocol+@"\shell\open\command");return k==null?"не зарегистрирован":Convert.ToString(k.GetValue(""));});
   Line("mstsc.exe",()=>{var p=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"mstsc.exe");return p+(File.Exists(p)?"":" отсутствует");});
   try{await HomeTerminal.Network();r.Add("Портал "+Workspace.Origin+": PASS");}catch(Exception e){r.Add("Портал "+Workspace.Origin+": FAIL "+e.GetType().Name+" HRESULT=0x"+e.HResult.ToString("X8"));}
   Line("Terminal Mode",TerminalMode.StatusText);

@@ -21,7 +21,7 @@ static class Installer
  /// </summary>
  static IEnumerable<(string Source,string Target)> Files()
  {
-  string exe=typeof(Installer).Assembly.Location,dir=Path.GetDirectoryName(exe)!;
+  string exe=Application.ExecutablePath,dir=Path.GetDirectoryName(exe)!;
   yield return (exe,Workspace.Exe);
   if(File.Exists(exe+".config"))yield return (exe+".config",Workspace.Exe+".config");
   foreach(var dll in Directory.GetFiles(dir,"*.dll"))yield return (dll,Path.Combine(Workspace.Folder,Path.GetFileName(dll)));
