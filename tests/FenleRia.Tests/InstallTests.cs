@@ -32,6 +32,6 @@ public class InstallTests
    Assert.True(Machine.Wait(()=>Count("fatal exception=TerminalException")>fatal,20));
    Assert.Equal(verified+1,Count("install.launch verified"));
   }
-  finally{setup.Kill();}
+  finally{Machine.Stop(setup);}
  }
 }

@@ -14,7 +14,7 @@ public class LauncherTests
   var link=(await http.GetAsync(Workspace.Origin+"/connect")).Headers.Location!.OriginalString;
   var before=Rdp();
   using var p=Machine.Start("--uri "+link);
-  try{Assert.True(Machine.Wait(()=>Rdp().Except(before).Any()&&File.Exists(Path.Combine(Machine.Standin,"mstsc.log"))));}finally{p.Kill();}
+  try{Assert.True(Machine.Wait(()=>Rdp().Except(before).Any()&&File.Exists(Path.Combine(Machine.Standin,"mstsc.log"))));}finally{Machine.Stop(p);}
   var rdp=File.ReadAllText(Rdp().Except(before).Single());
   Assert.Contains("full address:s:work.workspace-portal.example",rdp);
   var user=rdp.Split('\n').Single(l=>l.StartsWith("username:s:")).Trim().Substring(11);
@@ -28,7 +28,7 @@ public class LauncherTests
   File.WriteAllBytes(Binding,ProtectedData.Protect(Encoding.UTF8.GetBytes("not-a-binding-the-portal-issued"),null,DataProtectionScope.CurrentUser));
   var before=Rdp();
   using var p=Machine.Start("");
-  try{Assert.True(Machine.Wait(()=>!File.Exists(Binding)));}finally{p.Kill();}
+  try{Assert.True(Machine.Wait(()=>!File.Exists(Binding)));}finally{Machine.Stop(p);}
   Assert.Equal(before,Rdp());
  }
  [Fact]

@@ -20,5 +20,6 @@ static class Machine
  sealed class Undo(Action a):IDisposable{public void Dispose()=>a();}
  /// <summary>Runs the program that stubs/run starts (src/bin/Release), under Mono in the stand-in folder.</summary>
  public static System.Diagnostics.Process Start(string arguments)=>System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono","\""+Environment.GetEnvironmentVariable("FENLERIA_EXE")+"\" "+arguments){UseShellExecute=false,WorkingDirectory=Standin})!;
+ public static void Stop(System.Diagnostics.Process p){if(!p.HasExited)p.Kill();}
  public static bool Wait(Func<bool> done,int seconds=60){for(var end=DateTime.UtcNow.AddSeconds(seconds);DateTime.UtcNow<end;Thread.Sleep(250))if(done())return true;return done();}
 }
