@@ -43,7 +43,7 @@ static class Installer
  public static void VerifyFiles()
  {
   foreach(var (source,target) in Files())if(!File.Exists(target)||Hash(source)!=Hash(target))throw new TerminalException("Установленный файл "+target+" отсутствует или изменён. Переустановите launcher.");
-  if(!string.Equals(Path.GetFullPath(ShortcutTarget()==""?".":ShortcutTarget()),Path.GetFullPath(Workspace.Exe),StringComparison.OrdinalIgnoreCase))throw new TerminalException("Ярлык "+Shortcut+" отсутствует или не указывает на "+Workspace.Exe+". Переустановите launcher.");
+  var link=ShortcutTarget();if(link==""||!string.Equals(Path.GetFullPath(link),Path.GetFullPath(Workspace.Exe),StringComparison.OrdinalIgnoreCase))throw new TerminalException("Ярлык "+Shortcut+" отсутствует или не указывает на "+Workspace.Exe+". Переустановите launcher.");
  }
  /// <summary>
  /// Starts the installed launcher as the signed-in user with a one-time probe pipe and waits up to
