@@ -18,7 +18,8 @@ static class Diagnostics
   Line("Ярлык",()=>File.Exists(Installer.Shortcut)?Installer.Shortcut+" → "+Installer.ShortcutTarget():"отсутствует ("+Installer.Shortcut+")");
   Line("Протокол fenleria",()=>{using var k=Registry.LocalMachine.OpenSubKey(Installer.Protocol+@"\shell\open\command");return k==null?"не зарегистрирован":Convert.ToString(k.GetValue(""));});
   Line("mstsc.exe",()=>{var p=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"mstsc.exe");return p+(File.Exists(p)?"":" отсутствует");});
-  try{await HomeTerminal.Network();r.Add("Портал "+Workspace.Origin+": PASS");}catch(Exception e){r.Add("Портал "+Workspace.Origin+": FAIL "+e.GetType().Name+" HRESULT=0x"+e.HResult.ToString("X8"));}
+  Exception? network=null;try{await HomeTerminal.Network();}catch(Exception e){network=e;}
+  Line("Портал "+Workspace.Origin,()=>network==null?"PASS":throw network);
   Line("Terminal Mode",TerminalMode.StatusText);
   return string.Join(Environment.NewLine,r);
  }
