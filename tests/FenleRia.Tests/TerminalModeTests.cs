@@ -93,6 +93,23 @@ public class TerminalModeTests
   Assert.Equal("alice",Winlogon("DefaultUserName"));Assert.False(TerminalSecrets.Exists("DefaultPassword"));
   Assert.Contains("Winlogon DefaultUserName=TelronoTerminal: FAIL",TerminalAutologon.Report());
  }
+ /// <summary>«Вернуться к 0.4.0», then «Yes»: the portal stand-in's download is not the pinned installer.</summary>
+ [Fact]
+ public void Rollback_to_0_4_0_refuses_and_deletes_a_download_that_is_not_the_pinned_installer()
+ {
+  string log=Path.Combine(Machine.Profile,"logs","launcher-0.4.5.log"),portal="/var/lib/fenleria-portal-standin/portal.log",setup=Path.Combine(Path.GetTempPath(),"FenleRia-Setup-0.4.0.exe");
+  File.Delete(setup);int refused=Machine.Count(log,"terminal.admin exception=TerminalException"),served=Machine.Count(portal,"GET /download/FenleRia-Setup-0.4.0.exe -> 200");
+  using var p=Machine.Start("--terminal-mode");
+  try
+  {
+   Machine.Xdotool("mousemove --window "+Machine.Xdotool("search --sync --name \"0[.]4[.]0$\"").Split('\n')[0]+" 10 10 click 1");
+   Machine.Xdotool("mousemove --window "+Machine.Xdotool("search --sync --name \"^Yes$\"").Split('\n')[0]+" 5 5 click 1");
+   Assert.True(Machine.Wait(()=>Machine.Count(log,"terminal.admin exception=TerminalException")>refused));
+  }
+  finally{Machine.Stop(p);}
+  Assert.False(File.Exists(setup));
+  Assert.Equal(served+1,Machine.Count(portal,"GET /download/FenleRia-Setup-0.4.0.exe -> 200"));
+ }
  [Fact]
  public async Task Full_preflight_reads_the_build_and_reaches_the_portal()
  {
