@@ -17,8 +17,7 @@ public class InstallTests
   using var setup=Machine.Start("--install");
   try
   {
-   var window=Machine.Xdotool("search --sync --name \"^Velvilio .* 0[.]4[.]5$\"").Split('\n')[0];
-   Machine.Xdotool("mousemove --window "+window+" 147 370 click 1");
+   Machine.Click("^Velvilio .* 0[.]4[.]5$",147,370);
    Assert.True(Machine.Wait(()=>Count("install.launch verified")>verified));
    var after=await Diagnostics.Report();
    Assert.Contains("Установленный EXE: отсутствует",before);
@@ -28,7 +27,7 @@ public class InstallTests
    Assert.Contains("Портал "+Workspace.Origin+": PASS",after);
    foreach(var p in System.Diagnostics.Process.GetProcesses().Where(p=>{try{return File.ReadAllText("/proc/"+p.Id+"/cmdline").Contains("--post-install-probe");}catch{return false;}}))p.Kill();
    File.AppendAllText(Workspace.Exe,"changed");
-   Machine.Xdotool("mousemove --window "+window+" 147 370 click 1");
+   Machine.Click("^Velvilio .* 0[.]4[.]5$",147,370);
    Assert.True(Machine.Wait(()=>Count("fatal exception=TerminalException")>fatal,20));
    Assert.Equal(verified+1,Count("install.launch verified"));
   }

@@ -21,7 +21,9 @@ static class Machine
  /// <summary>Runs the program that stubs/run starts (src/bin/Release), under Mono in the stand-in folder.</summary>
  public static System.Diagnostics.Process Start(string arguments)=>System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono","\""+Environment.GetEnvironmentVariable("FENLERIA_EXE")+"\" "+arguments){UseShellExecute=false,WorkingDirectory=Standin})!;
  public static void Stop(System.Diagnostics.Process p){if(!p.HasExited)p.Kill();}
- public static string Xdotool(string arguments){using var p=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool",arguments){UseShellExecute=false,RedirectStandardOutput=true})!;var o=p.StandardOutput.ReadToEnd();p.WaitForExit();return o.Trim();}
+ static string Xdotool(string arguments){using var p=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool",arguments){UseShellExecute=false,RedirectStandardOutput=true})!;var o=p.StandardOutput.ReadToEnd();p.WaitForExit();return o.Trim();}
+ /// <summary>Clicks at x,y in the first X window whose name matches, once it is shown.</summary>
+ public static void Click(string name,int x,int y)=>Xdotool("mousemove --window "+Xdotool("search --sync --name \""+name+"\"").Split('\n')[0]+" "+x+" "+y+" click 1");
  /// <summary>The lines of a log file that contain the text; 0 while the file does not exist.</summary>
  public static int Count(string file,string text)=>File.Exists(file)?File.ReadAllText(file).Split('\n').Count(l=>l.Contains(text)):0;
  public static bool Wait(Func<bool> done,int seconds=60){for(var end=DateTime.UtcNow.AddSeconds(seconds);DateTime.UtcNow<end;Thread.Sleep(250))if(done())return true;return done();}

@@ -102,8 +102,7 @@ public class TerminalModeTests
   using var p=Machine.Start("--terminal-mode");
   try
   {
-   Machine.Xdotool("mousemove --window "+Machine.Xdotool("search --sync --name \"0[.]4[.]0$\"").Split('\n')[0]+" 10 10 click 1");
-   Machine.Xdotool("mousemove --window "+Machine.Xdotool("search --sync --name \"^Yes$\"").Split('\n')[0]+" 5 5 click 1");
+   Machine.Click("0[.]4[.]0$",10,10);Machine.Click("^Yes$",5,5);
    Assert.True(Machine.Wait(()=>Machine.Count(log,"terminal.admin exception=TerminalException")>refused));
   }
   finally{Machine.Stop(p);}
