@@ -286,7 +286,7 @@ static class AutologonMigration
             // ends up as it was before.
             if (prior.GetValueOrDefault(key2) is null) w.DeleteValue(key2, false);
             else if (!legacy) w.SetValue(key2, Typed(prior[key2], Enum.Parse<RegistryValueKind>(T(k, key2)))!, Enum.Parse<RegistryValueKind>(T(k, key2)));
-            else w.SetValue(key2, Convert.ToString(prior[key2])!);
+            else w.SetValue(key2, prior[key2] is double ? Typed(prior[key2], RegistryValueKind.DWord)! : Convert.ToString(prior[key2])!);
         }
         // A legacy entry that had sign-in enabled is restored with AutoAdminLogon at "0", because
         // no credential is put back for it.

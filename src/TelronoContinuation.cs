@@ -99,6 +99,7 @@ internal class ShellController : Form
             // supervised.
             if (!File.Exists(TerminalMode.Marker)) { TerminalNative.ExitWindowsEx(0, 0); return; }
             if (child is not null && !child.HasExited) return;
+            child?.Dispose(); child = null;
             if (watchdog)
             {
                 bool userApplication = false;
