@@ -63,7 +63,7 @@ static class TerminalMode
        TerminalSecrets.Set("L$FenleRia."+Text(s,"id"),password);
        // Level 1011 (USER_INFO_1011) sets the account's full name «Velvilio», the profile name the
        // enrollment and reboot texts show; the password stays the random one kept in the LSA secret.
-       var p=new TerminalNative.PasswordInfo{password="Velvilio"};r=TerminalNative.Password(null,Account,1011,ref p,out _);if(r!=0)throw new Win32Exception((int)r);
+       var p=new TerminalNative.FullNameInfo{fullName="Velvilio"};r=TerminalNative.NetUserSetInfo(null,Account,1011,ref p,out _);if(r!=0)throw new Win32Exception((int)r);
        var m=new TerminalNative.Member{name=Environment.MachineName+"\\TelronoTerminal"};
        // The Users group is found by its well-known SID S-1-5-32-545 because its name depends on
        // the system language; 1378 (already a member) is accepted so a rerun does not fail.

@@ -13,14 +13,14 @@ sealed class TerminalException:Exception{public TerminalException(string message
 static class TerminalNative
 {
  [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] public struct User{public string name;public string password;public uint password_age;public uint priv;public string home_dir;public string comment;public uint flags;public string script_path;}
- [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] public struct PasswordInfo{public string password;}
+ [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] public struct FullNameInfo{public string fullName;}
  [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] public struct Member{public string name;}
  [StructLayout(LayoutKind.Sequential,Pack=4)] struct Privileges{public uint Count;public long Luid;public uint Attributes;}
  [DllImport("netapi32.dll",CharSet=CharSet.Unicode,ExactSpelling=true)] public static extern uint NetUserAdd(string server,uint level,ref User buffer,out uint error);
  [DllImport("netapi32.dll",CharSet=CharSet.Unicode,ExactSpelling=true)] public static extern uint NetUserDel(string server,string user);
  [DllImport("netapi32.dll",CharSet=CharSet.Unicode,ExactSpelling=true)] public static extern uint NetUserSetInfo(string server,string user,uint level,ref uint flags,out uint error);
- /// <summary>NetUserSetInfo with a one-string structure, used with level 1011 (USER_INFO_1011, the full name).</summary>
- [DllImport("netapi32.dll",CharSet=CharSet.Unicode,ExactSpelling=true,EntryPoint="NetUserSetInfo")] public static extern uint Password(string server,string user,uint level,ref PasswordInfo buffer,out uint error);
+ /// <summary>NetUserSetInfo at level 1011 (USER_INFO_1011, the full name).</summary>
+ [DllImport("netapi32.dll",CharSet=CharSet.Unicode,ExactSpelling=true)] public static extern uint NetUserSetInfo(string server,string user,uint level,ref FullNameInfo buffer,out uint error);
  [DllImport("netapi32.dll",CharSet=CharSet.Unicode,ExactSpelling=true)] public static extern uint NetLocalGroupAddMembers(string server,string group,uint level,ref Member buffer,uint count);
  [DllImport("netapi32.dll",CharSet=CharSet.Unicode,ExactSpelling=true)] public static extern uint NetUserGetInfo(string server,string user,uint level,out IntPtr buffer);
  [DllImport("netapi32.dll",CharSet=CharSet.Unicode,ExactSpelling=true)] public static extern uint NetUserGetLocalGroups(string server,string user,uint level,uint flags,out IntPtr buffer,uint max,out uint read,out uint total);
