@@ -144,7 +144,7 @@ internal static void ValidateAccount(Dictionary<string,object>s){
 /// Both flag values include 0x10000 (password never expires) and 0x40 (user cannot change
 /// password); 0x10243 adds 0x2 (account disabled) to 0x10241.
 /// </summary>
-internal static void SetDisabled(bool disabled){uint flags=(uint)(disabled?0x10243:0x10241);uint err;uint r=TerminalNative.NetUserSetInfo(null,Account,1008,ref flags,out err);if(r!=0)throw new Win32Exception((int)r);}
+internal static void SetDisabled(bool disabled){uint flags=(uint)(disabled?0x10243:0x10241);uint r=TerminalNative.NetUserSetInfo(null,Account,1008,ref flags,out _);if(r!=0)throw new Win32Exception((int)r);}
 internal static void ConfigureUser(Dictionary<string,object>s,bool enable)
 {
  // When disabling, a restored hive backup replaces per-value deletion.
@@ -168,7 +168,7 @@ internal static void ConfigureUser(Dictionary<string,object>s,bool enable)
  {if(enable){if(!IsHome)policy.SetValue("Shell","\""+Workspace.Exe+"\" --terminal-shell");policy.SetValue("DisableTaskMgr",1);policy.SetValue("DisableChangePassword",1);}
   else foreach(var n in new[]{"Shell","DisableTaskMgr","DisableChangePassword"})policy.DeleteValue(n,false);}
  using(var winlogon=users.CreateSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon")){if(enable&&IsHome)winlogon.SetValue("Shell","\""+Workspace.Exe+"\" --terminal-shell");else winlogon.DeleteValue("Shell",false);}
- using(var runonce=users.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run")){if(enable&&IsHome)runonce.SetValue("TelronoTerminalWatchdog","\""+Workspace.Exe+"\" --terminal-watchdog");else runonce.DeleteValue("TelronoTerminalWatchdog",false);}
+ using(var run=users.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run")){if(enable&&IsHome)run.SetValue("TelronoTerminalWatchdog","\""+Workspace.Exe+"\" --terminal-watchdog");else run.DeleteValue("TelronoTerminalWatchdog",false);}
  using(var explorer=users.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer")){foreach(var n in new[]{"NoRun","NoControlPanel","NoWinKeys","DisallowRun"})if(enable)explorer.SetValue(n,1);else explorer.DeleteValue(n,false);}
  // DisallowRun entries are numbered "1".."8" in the order of this array; removal walks the same
  // list so the same names are deleted.
@@ -229,26 +229,26 @@ internal static void ConfigureUser(Dictionary<string,object>s,bool enable)
   var s=Read();
   // Without the marker only the probe output is shown, not the enabled-mode checks.
   if(!File.Exists(Marker)){r.Add(TerminalTransaction.Probe(s));return string.Join(Environment.NewLine,r);}
-  try{ValidateAccount(s);ec("Terminal account SID",true,ref r);ec("Terminal account NOT Administrator",TerminalAccountCheck.Standard(),ref r);}catch{ec("Terminal account SID",false,ref r);}
-  ec("Installed launcher",File.Exists(Workspace.Exe),ref r);
+  try{ValidateAccount(s);AddCheck("Terminal account SID",true,r);AddCheck("Terminal account NOT Administrator",TerminalAccountCheck.Standard(),r);}catch{AddCheck("Terminal account SID",false,r);}
+  AddCheck("Installed launcher",File.Exists(Workspace.Exe),r);
   using(var k=Registry.LocalMachine.OpenSubKey(Winlogon)){var bk=Path.Combine(Workspace.Folder,"terminal-backup",Text(s,"id"),"global-shell-before.txt");
    // The global Winlogon Shell must still equal the copy saved at backup time, so the
    // administrator's shell is confirmed unchanged.
-   ec("Global administrator shell unchanged",File.Exists(bk)&&Convert.ToString(k.GetValue("Shell"))==File.ReadAllText(bk),ref r);}
-  ec("Enabled marker",File.Exists(Marker),ref r);
+   AddCheck("Global administrator shell unchanged",File.Exists(bk)&&Convert.ToString(k.GetValue("Shell"))==File.ReadAllText(bk),r);}
+  AddCheck("Enabled marker",File.Exists(Marker),r);
   string sid=Text(s,"sid"),hive=sid;bool loaded=false;
   // A non-admin caller cannot load the hive, so the per-user checks then read a missing key and
   // report FAIL.
   try{using(var probe=Registry.Users.OpenSubKey(sid))if(probe==null&&Workspace.Admin){TerminalNative.Privilege("SeRestorePrivilege");TerminalNative.Privilege("SeBackupPrivilege");hive="Telrono-"+Text(s,"id");int er=TerminalNative.RegLoadKey(new IntPtr(-2147483645),hive,Path.Combine(Text(s,"profile"),"NTUSER.DAT"));if(er!=0)throw new Win32Exception(er);loaded=true;}
   using(var shell=Registry.Users.OpenSubKey(hive+(IsHome?"\\Software\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon":"\\Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System"))){
-   ec("Per-user custom shell",Convert.ToString(shell?.GetValue("Shell"))=="\""+Workspace.Exe+"\" --terminal-shell",ref r);}
-  using(var user=Registry.Users.OpenSubKey(hive+"\\Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System"))ec("Task Manager policy",Convert.ToString(user?.GetValue("DisableTaskMgr"))=="1",ref r);}
+   AddCheck("Per-user custom shell",Convert.ToString(shell?.GetValue("Shell"))=="\""+Workspace.Exe+"\" --terminal-shell",r);}
+  using(var user=Registry.Users.OpenSubKey(hive+"\\Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System"))AddCheck("Task Manager policy",Convert.ToString(user?.GetValue("DisableTaskMgr"))=="1",r);}
   finally{if(loaded)TerminalNative.RegUnLoadKey(new IntPtr(-2147483645),hive);}
   using(var k=Registry.LocalMachine.OpenSubKey(Winlogon)){
   // The autologon account is checked only once "bootReady" is set; a plain-text DefaultPassword in
   // Winlogon is a FAIL either way.
-  if(s.ContainsKey("bootReady")&&Convert.ToBoolean(s["bootReady"]))ec("Autologon account",Convert.ToString(k.GetValue("DefaultUserName"))==Account&&Convert.ToString(k.GetValue("AutoAdminLogon"))=="1",ref r);else r.Add("Autologon: PENDING MAX/RDP preflight; disabled");ec("No plaintext Winlogon password",k.GetValue("DefaultPassword")==null,ref r);}
-  if(Workspace.Admin){ec("LSA local account secret",TerminalSecrets.Exists("L$FenleRia."+Text(s,"id")),ref r);if(!IsHome)ec("Application controls",TerminalControl.Check(Text(s,"sid")),ref r);else r.Add("Home controls: own-SID controller; not Enterprise kiosk security");ec("Watchdog tasks",TerminalTasks.Check(s),ref r);}
+  if(s.ContainsKey("bootReady")&&Convert.ToBoolean(s["bootReady"]))AddCheck("Autologon account",Convert.ToString(k.GetValue("DefaultUserName"))==Account&&Convert.ToString(k.GetValue("AutoAdminLogon"))=="1",r);else r.Add("Autologon: PENDING MAX/RDP preflight; disabled");AddCheck("No plaintext Winlogon password",k.GetValue("DefaultPassword")==null,r);}
+  if(Workspace.Admin){AddCheck("LSA local account secret",TerminalSecrets.Exists("L$FenleRia."+Text(s,"id")),r);if(!IsHome)AddCheck("Application controls",TerminalControl.Check(Text(s,"sid")),r);else r.Add("Home controls: own-SID controller; not Enterprise kiosk security");AddCheck("Watchdog tasks",TerminalTasks.Check(s),r);}
   r.Add("Device binding / native RDP preflight: "+(s.ContainsKey("rdpOperatorConfirmedUtc")?"PASS (operator confirmed "+Text(s,"rdpOperatorConfirmedUtc")+")":"PENDING dedicated-profile enrollment and real desktop confirmation"));
   if(Workspace.Admin&&s.TryGetValue("bootReady",out var ready)&&Convert.ToBoolean(ready)){
   r.Add("Autologon self-test: "+(TerminalAutologon.Ready()?"PASS":"FAIL — нажмите Исправить автоматический вход"));}
@@ -258,7 +258,7 @@ internal static void ConfigureUser(Dictionary<string,object>s,bool enable)
   return string.Join(Environment.NewLine,r);
  }
  public static void RefreshAutologon()=>TerminalAutologon.Maintain();
- public static async Task Rollback()
+ public static async Task Rollback03()
  {
   if(!Workspace.Admin)throw new UnauthorizedAccessException();
   if(System.Windows.Forms.MessageBox.Show("Отключить Terminal Mode и открыть проверенный installer 0.3.0? Серверный RDP flow и документы сохранены.","Откат к 0.3.0",System.Windows.Forms.MessageBoxButtons.YesNo)!=System.Windows.Forms.DialogResult.Yes)return;
@@ -316,24 +316,24 @@ internal static void ConfigureUser(Dictionary<string,object>s,bool enable)
   var panel=new System.Windows.Forms.FlowLayoutPanel{Dock=System.Windows.Forms.DockStyle.Bottom,Height=280};
   var enable=new System.Windows.Forms.Button{Text="Включить Terminal Mode",Width=235,Height=45};
   var disable=new System.Windows.Forms.Button{Text="Отключить Terminal Mode",Width=235,Height=45};
-  var diagnose=new System.Windows.Forms.Button{Text="Проверить Terminal Mode",Width=235,Height=45};
+  var check=new System.Windows.Forms.Button{Text="Проверить Terminal Mode",Width=235,Height=45};
   // Enable and Disable are both greyed out while Enable runs so the two cannot overlap.
   var backout=new System.Windows.Forms.Button{Text="Вернуться к 0.4.0",Width=235,Height=45};backout.Click+=async(_,_)=>{try{await Rollback04();f.Close();}catch(Exception e){ShowError(e);}};enable.Click+=async(_,_)=>{enable.Enabled=disable.Enabled=false;try{await Enable();text.Text=Check();}catch(Exception e){ShowError(e);}finally{enable.Enabled=disable.Enabled=true;}};
   disable.Click+=async(_,_)=>{disable.Enabled=false;try{await Task.Run(()=>Disable());text.Text=Check();}catch(Exception e){ShowError(e);}finally{disable.Enabled=true;}};
-  diagnose.Click+=(_,_)=>{try{text.Text=Check();}catch(Exception e){ShowError(e);}};
+  check.Click+=(_,_)=>{try{text.Text=Check();}catch(Exception e){ShowError(e);}};
   var enroll=new System.Windows.Forms.Button{Text="Привязать и проверить RDP",Width=280,Height=45};
   enroll.Click+=(_,_)=>{try{Enroll();text.Text=Check()+"\r\nОткрылся launcher нового профиля. Выполните MAX и проверьте RDP. Затем вернитесь в это окно.";}catch(Exception e){ShowError(e);}};
   var reboot=new System.Windows.Forms.Button{Text="Перезагрузить и проверить",Width=360,Height=45};
   reboot.Click+=async(_,_)=>{reboot.Enabled=false;try{await Reboot();}catch(Exception e){ShowError(e);}finally{reboot.Enabled=true;text.Text=Check();}};
-  var test=new System.Windows.Forms.Button{Text="Диагностика autologon",Width=280,Height=45};
-  test.Click+=(_,_)=>{try{AutologonMigration.Show();}catch(Exception e){ShowError(e);}};
+  var autologonDiag=new System.Windows.Forms.Button{Text="Диагностика autologon",Width=280,Height=45};
+  autologonDiag.Click+=(_,_)=>{try{AutologonMigration.Show();}catch(Exception e){ShowError(e);}};
   var preflight=new System.Windows.Forms.Button{Text="Полный preflight",Width=280,Height=45};
   preflight.Click+=async(_,_)=>{preflight.Enabled=false;try{await TerminalPreflight.Show();}catch(Exception e){ShowError(e);}finally{preflight.Enabled=true;}};
   var fix=new System.Windows.Forms.Button{Text="Исправить автоматический вход",Width=340,Height=45};
   fix.Click+=async(_,_)=>{fix.Enabled=reboot.Enabled=false;try{await TerminalAutologon.Repair();text.Text=Check()+"\r\n\r\n"+TerminalAutologon.Report();}catch(Exception e){ShowError(e);}finally{fix.Enabled=reboot.Enabled=true;}};
   var selfTest=new System.Windows.Forms.Button{Text="Self-test автоматического входа",Width=340,Height=45};
   selfTest.Click+=(_,_)=>{try{text.Text=TerminalAutologon.Report();}catch(Exception e){ShowError(e);}};
-  panel.Controls.AddRange(new System.Windows.Forms.Control[]{fix,reboot,selfTest,enable,disable,diagnose,backout,enroll,test,preflight});
+  panel.Controls.AddRange(new System.Windows.Forms.Control[]{fix,reboot,selfTest,enable,disable,check,backout,enroll,autologonDiag,preflight});
   f.Controls.Add(text);f.Controls.Add(panel);
   // When opened with repairOnOpen, autologon repair starts as soon as the window is shown.
   if(repairOnOpen)f.Shown+=(_,_)=>fix.PerformClick();
@@ -349,5 +349,5 @@ internal static void ConfigureUser(Dictionary<string,object>s,bool enable)
  /// These values are the ones backed up in the "previous" entry of the state.
  /// </summary>
  static string[] AutoKeys=["AutoAdminLogon","DefaultUserName","DefaultDomainName","AutoLogonCount"];
- static void ec(string k,bool pass,ref List<string> r)=>r.Add(k+": "+(pass?"PASS":"FAIL"));
+ static void AddCheck(string name,bool pass,List<string> r)=>r.Add(name+": "+(pass?"PASS":"FAIL"));
 }
