@@ -229,11 +229,11 @@ static class AutologonMigration
         // Stops a second restore from running, since the phase is saved as "restored" only after a
         // complete restore.
         if (T(b, "phase") == "restored") return;
-        var v = (Dictionary<string, object?>)b["values"]!;
-        var k = (Dictionary<string, object?>)b["kinds"]!;
+        var values = (Dictionary<string, object?>)b["values"]!;
+        var kinds = (Dictionary<string, object?>)b["kinds"]!;
         var key = T(b, "key");
-        var user = T(v, "DefaultUserName");
-        var domain = T(v, "DefaultDomainName");
+        var user = T(values, "DefaultUserName");
+        var domain = T(values, "DefaultDomainName");
         // Backed-up secrets are checked before the key is opened for writing, so a missing secret
         // leaves the current sign-in exactly as it is.
         if ((Convert.ToBoolean(b["hadLsa"]) && !TerminalSecrets.Exists(key + ".lsa")) || (Convert.ToBoolean(b["hadRegistry"]) && !TerminalSecrets.Exists(key + ".registry")))
@@ -279,14 +279,14 @@ static class AutologonMigration
             if (Convert.ToBoolean(b["hadLsa"])) TerminalSecrets.Set("DefaultPassword", TerminalSecrets.Get(key + ".lsa"));
             else if (Convert.ToBoolean(b["hadRegistry"])) TerminalSecrets.Set("DefaultPassword", TerminalSecrets.Get(key + ".registry"));
         }
-        var prior = legacy ? (Dictionary<string, object?>)s["previous"]! : v;
-        foreach (var key2 in Keys.Where(key2 => key2 != "AutoAdminLogon"))
+        var prior = legacy ? (Dictionary<string, object?>)s["previous"]! : values;
+        foreach (var name in Keys.Where(n => n != "AutoAdminLogon"))
         {
             // A value that was absent in the backup is deleted, not written as empty, so the key
             // ends up as it was before.
-            if (prior.GetValueOrDefault(key2) is null) w.DeleteValue(key2, false);
-            else if (!legacy) w.SetValue(key2, Typed(prior[key2], Enum.Parse<RegistryValueKind>(T(k, key2)))!, Enum.Parse<RegistryValueKind>(T(k, key2)));
-            else w.SetValue(key2, prior[key2] is double ? Typed(prior[key2], RegistryValueKind.DWord)! : Convert.ToString(prior[key2])!);
+            if (prior.GetValueOrDefault(name) is null) w.DeleteValue(name, false);
+            else if (!legacy) w.SetValue(name, Typed(prior[name], Enum.Parse<RegistryValueKind>(T(kinds, name)))!, Enum.Parse<RegistryValueKind>(T(kinds, name)));
+            else w.SetValue(name, prior[name] is double ? Typed(prior[name], RegistryValueKind.DWord)! : Convert.ToString(prior[name])!);
         }
         // A legacy entry that had sign-in enabled is restored with AutoAdminLogon at "0", because
         // no credential is put back for it.
@@ -296,7 +296,7 @@ static class AutologonMigration
             Log.Event("legacy previous autologon lacks backed-up credential; kept disabled for safe admin recovery");
         }
         else if (prior.GetValueOrDefault("AutoAdminLogon") is null) w.DeleteValue("AutoAdminLogon", false);
-        else w.SetValue("AutoAdminLogon", legacy ? Convert.ToString(prior["AutoAdminLogon"])! : Typed(prior["AutoAdminLogon"], Enum.Parse<RegistryValueKind>(T(k, "AutoAdminLogon")))!, legacy ? RegistryValueKind.String : Enum.Parse<RegistryValueKind>(T(k, "AutoAdminLogon")));
+        else w.SetValue("AutoAdminLogon", legacy ? Convert.ToString(prior["AutoAdminLogon"])! : Typed(prior["AutoAdminLogon"], Enum.Parse<RegistryValueKind>(T(kinds, "AutoAdminLogon")))!, legacy ? RegistryValueKind.String : Enum.Parse<RegistryValueKind>(T(kinds, "AutoAdminLogon")));
         b["phase"] = "restored";
         Save(s);
         Log.Event("autologon prior settings restored; legacy registry credential restored as protected LSA, not plaintext registry");
