@@ -42,11 +42,11 @@ static class AutologonMigration
             var id = T(s, "id");
             var sid = T(s, "sid");
             if (!System.Text.RegularExpressions.Regex.IsMatch(id, "^[a-f0-9]{32}$") || s.GetValueOrDefault("created") is not true) return false;
-            if (!string.Equals(Convert.ToString(w.GetValue("DefaultUserName")), "TelronoTerminal", StringComparison.OrdinalIgnoreCase)) return false;
+            if (!string.Equals(Convert.ToString(w.GetValue("DefaultUserName")), TerminalMode.Account, StringComparison.OrdinalIgnoreCase)) return false;
             var domain = Convert.ToString(w.GetValue("DefaultDomainName"));
             // A domain of "." and the machine name both mean a local account.
             if (domain != "." && !string.Equals(domain, Environment.MachineName, StringComparison.OrdinalIgnoreCase)) return false;
-            var actualSid = (SecurityIdentifier)new NTAccount(Environment.MachineName, "TelronoTerminal").Translate(typeof(SecurityIdentifier));
+            var actualSid = (SecurityIdentifier)new NTAccount(Environment.MachineName, TerminalMode.Account).Translate(typeof(SecurityIdentifier));
             if (actualSid.Value != sid || !TerminalAccountCheck.Standard()) return false;
             var marker = "L$FenleRia." + id;
             if (!TerminalSecrets.Exists(marker)) return false;
@@ -245,7 +245,7 @@ static class AutologonMigration
         // machine; otherwise another administrator changed it and restore stops.
         if (currentUser != user || currentDomain != domain)
         {
-            if (currentUser != "TelronoTerminal" || !string.Equals(currentDomain, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+            if (currentUser != TerminalMode.Account || !string.Equals(currentDomain, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
                 throw new TerminalException("Autologon изменён другим администратором. Его настройка не перезаписана; защищённый backup сохранён.");
         }
         var marker = "L$FenleRia." + T(s, "id");

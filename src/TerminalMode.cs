@@ -64,7 +64,7 @@ static class TerminalMode
        // Level 1011 (USER_INFO_1011) sets the account's full name «Velvilio», the profile name the
        // enrollment and reboot texts show; the password stays the random one kept in the LSA secret.
        var p=new TerminalNative.FullNameInfo{fullName="Velvilio"};r=TerminalNative.NetUserSetInfo(null,Account,1011,ref p,out _);if(r!=0)throw new Win32Exception((int)r);
-       var m=new TerminalNative.Member{name=Environment.MachineName+"\\TelronoTerminal"};
+       var m=new TerminalNative.Member{name=Environment.MachineName+"\\"+Account};
        // The Users group is found by its well-known SID S-1-5-32-545 because its name depends on
        // the system language; 1378 (already a member) is accepted so a rerun does not fail.
        string gn=((NTAccount)new SecurityIdentifier("S-1-5-32-545").Translate(typeof(NTAccount))).Value.Split('\\').Last();r=TerminalNative.NetLocalGroupAddMembers(null,gn,3,ref m,1);if(r!=0&&r!=1378)throw new Win32Exception((int)r);

@@ -148,7 +148,7 @@ static class TerminalPreflight
                 Require(s.TryGetValue("sid", out var sid) && Convert.ToString(sid) != "", "Существующий terminal-state неполон; используйте восстановление, не перезаписывайте его.");
                 // The existing account's SID must equal the recorded one, so that a same-named
                 // account created elsewhere is never reused.
-                Require(((SecurityIdentifier)new NTAccount(Environment.MachineName, "TelronoTerminal").Translate(typeof(SecurityIdentifier))).Value == Convert.ToString(sid), "SID существующей account не совпадает со state.");
+                Require(((SecurityIdentifier)new NTAccount(Environment.MachineName, TerminalMode.Account).Translate(typeof(SecurityIdentifier))).Value == Convert.ToString(sid), "SID существующей account не совпадает со state.");
                 Require(TerminalAccountCheck.Standard(), "Terminal account является Administrator.");
                 // Indexing "id" throws KeyNotFoundException when the key is missing, and that is
                 // reported as FAIL.
@@ -157,7 +157,7 @@ static class TerminalPreflight
             }
             // Without state, the account name must be unmapped. A successful Translate means a
             // foreign account already exists, so the check throws.
-            try { new NTAccount(Environment.MachineName, "TelronoTerminal").Translate(typeof(SecurityIdentifier)); throw new TerminalException("TelronoTerminal уже существует без нашего state; чужая account не изменяется."); }
+            try { new NTAccount(Environment.MachineName, TerminalMode.Account).Translate(typeof(SecurityIdentifier)); throw new TerminalException("TelronoTerminal уже существует без нашего state; чужая account не изменяется."); }
             catch (System.Security.Principal.IdentityNotMappedException) { return "Имя свободно; standard account будет создана после подтверждения."; }
         });
         foreach (var service in new[] { "Schedule", "seclogon" })

@@ -96,7 +96,7 @@ static class TerminalTransaction
     };
     static uint? Flags()
     {
-        IntPtr buffer; uint result=NetUserGetInfo(null,"TelronoTerminal",1,out buffer);
+        IntPtr buffer; uint result=NetUserGetInfo(null,TerminalMode.Account,1,out buffer);
         // 2221 is the NetAPI "user not found" code. It means no terminal account exists, and null
         // is returned instead of an error.
         if(result==2221) return null;
@@ -205,7 +205,7 @@ static class TerminalTransaction
             }
             else
             {
-                if(Convert.ToString(wl.GetValue("DefaultUserName"))=="TelronoTerminal"&&Convert.ToString(wl.GetValue("AutoAdminLogon"))=="1")throw new TerminalException("Rollback verify: terminal autologon ещё включён.");
+                if(Convert.ToString(wl.GetValue("DefaultUserName"))==TerminalMode.Account&&Convert.ToString(wl.GetValue("AutoAdminLogon"))=="1")throw new TerminalException("Rollback verify: terminal autologon ещё включён.");
                 object previous; if(s.TryGetValue("previous",out previous)){var expected=(Dictionary<string,object>)previous;foreach(string n in new[]{"AutoAdminLogon","DefaultUserName","DefaultDomainName","AutoLogonCount"})if(Convert.ToString(wl.GetValue(n))!=T(expected,n))throw new TerminalException("Rollback verify: прежний autologon изменён до шага migration.");}
                 object presence; if(s.TryGetValue("autologonPresenceBefore",out presence)){var expected=(Dictionary<string,object>)presence;if(Convert.ToBoolean(expected["registry"])!=(wl.GetValue("DefaultPassword")!=null)||Convert.ToBoolean(expected["lsa"])!=TerminalSecrets.Exists("DefaultPassword"))throw new TerminalException("Rollback verify: исходное наличие secret изменилось.");}
             }
