@@ -4,9 +4,6 @@ using Microsoft.Win32;
 static class TerminalTransaction
 {
     const string WL=@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
-    [System.Runtime.InteropServices.DllImport("netapi32.dll",EntryPoint="NetUserGetInfo",ExactSpelling=true,CharSet=System.Runtime.InteropServices.CharSet.Unicode)]
-    static extern uint NetUserGetInfo(string server,string user,uint level,out IntPtr buffer);
-    [System.Runtime.InteropServices.DllImport("netapi32.dll",EntryPoint="NetApiBufferFree",ExactSpelling=true)] static extern uint NetApiBufferFree(IntPtr buffer);
     /// <summary>
     /// A missing key yields "", so callers treat "absent" and "empty" the same.
     /// </summary>
@@ -96,13 +93,13 @@ static class TerminalTransaction
     };
     static uint? Flags()
     {
-        IntPtr buffer; uint result=NetUserGetInfo(null,TerminalMode.Account,1,out buffer);
+        IntPtr buffer; uint result=TerminalNative.NetUserGetInfo(null,TerminalMode.Account,1,out buffer);
         // 2221 is the NetAPI "user not found" code. It means no terminal account exists, and null
         // is returned instead of an error.
         if(result==2221) return null;
         if(result!=0)throw new System.ComponentModel.Win32Exception((int)result);
         // The buffer from NetUserGetInfo is freed even if reading the flags field throws.
-        try{return (uint)Marshal.ReadInt32(buffer,Marshal.OffsetOf<TerminalNative.User>("flags").ToInt32());}finally{NetApiBufferFree(buffer);}
+        try{return (uint)Marshal.ReadInt32(buffer,Marshal.OffsetOf<TerminalNative.User>("flags").ToInt32());}finally{TerminalNative.NetApiBufferFree(buffer);}
     }
     internal static string OwnProfile(Dictionary<string,object> s)
     {
