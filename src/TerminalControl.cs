@@ -16,8 +16,8 @@ internal static class TerminalControl
     /// <summary>
     /// Doubling single quotes keeps the folder path a valid PowerShell literal.
     /// </summary>
-    private static string Q => "'" + Workspace.Folder.Replace("'", "''") + "'";
-    private static string Prefix => "$ErrorActionPreference='Stop';Import-Module AppLocker;$d=" + Q + ";";
+    private static string QuotedFolder => "'" + Workspace.Folder.Replace("'", "''") + "'";
+    private static string Prefix => "$ErrorActionPreference='Stop';Import-Module AppLocker;$d=" + QuotedFolder + ";";
     /// <summary>
     /// Aborts if the effective policy holds any rule outside the six owned IDs, so an existing
     /// AppLocker policy is never merged into or replaced.

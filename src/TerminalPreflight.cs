@@ -174,8 +174,7 @@ static class TerminalPreflight
         {
             // Connect plus reading the root folder path proves the Task Scheduler COM API works
             // without creating any task.
-            var g = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true))!;
-            dynamic s = g;
+            dynamic s = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true))!;
             s.Connect();
             var root = (string)s.GetFolder("\\").Path;
             return "Read-only COM connection PASS: " + root;

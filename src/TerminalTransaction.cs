@@ -231,14 +231,14 @@ static class TerminalTransaction
         var rows=new List<string>{"transaction.phase="+T(s,"transactionPhase"),"apply.step="+T(s,"applyStep"),"marker.present="+File.Exists(TerminalMode.Marker)};
         // Each probe is isolated. A throwing check becomes UNKNOWN with its HRESULT instead of
         // aborting the report.
-        Action<string,Func<string>> o=delegate(string name,Func<string> f){try{rows.Add(name+"="+f());}catch(Exception e){rows.Add(name+"=UNKNOWN HRESULT=0x"+e.HResult.ToString("X8"));}};
-        o("terminal.account",delegate{var f=Flags();return f==null?"absent":"exists; disabled="+((f.Value&2)!=0);});
-        o("terminal.localLSA",delegate{return TerminalSecrets.Exists("L$FenleRia."+T(s,"id")).ToString();});
-        o("terminal.profile",delegate{string p=OwnProfile(s);return p==""?"absent":"ProfileList present; hive="+File.Exists(Path.Combine(p,"NTUSER.DAT"));});
-        o("watchdog.tasks.absent",delegate{return T(s,"sid")==""?"UNKNOWN":TerminalTasks.Absent(s).ToString();});o("autologon.LSA.present",delegate{return TerminalSecrets.Exists("DefaultPassword").ToString();});
-        o("autologon",delegate{using(RegistryKey k=Registry.LocalMachine.OpenSubKey(WL))return "AutoAdminLogon="+Convert.ToString(k.GetValue("AutoAdminLogon"))+"; account="+Convert.ToString(k.GetValue("DefaultUserName"))+"; registry-password-present="+(k.GetValue("DefaultPassword")!=null);});
-        o("shell.policies.Run.RunOnce.restored",delegate{VerifyUser(s);return "PASS";});
-        o("disabled.clean",delegate{VerifyDisabled(s);return "PASS";});
+        Action<string,Func<string>> Add=delegate(string name,Func<string> f){try{rows.Add(name+"="+f());}catch(Exception e){rows.Add(name+"=UNKNOWN HRESULT=0x"+e.HResult.ToString("X8"));}};
+        Add("terminal.account",delegate{var f=Flags();return f==null?"absent":"exists; disabled="+((f.Value&2)!=0);});
+        Add("terminal.localLSA",delegate{return TerminalSecrets.Exists("L$FenleRia."+T(s,"id")).ToString();});
+        Add("terminal.profile",delegate{string p=OwnProfile(s);return p==""?"absent":"ProfileList present; hive="+File.Exists(Path.Combine(p,"NTUSER.DAT"));});
+        Add("watchdog.tasks.absent",delegate{return T(s,"sid")==""?"UNKNOWN":TerminalTasks.Absent(s).ToString();});Add("autologon.LSA.present",delegate{return TerminalSecrets.Exists("DefaultPassword").ToString();});
+        Add("autologon",delegate{using(RegistryKey k=Registry.LocalMachine.OpenSubKey(WL))return "AutoAdminLogon="+Convert.ToString(k.GetValue("AutoAdminLogon"))+"; account="+Convert.ToString(k.GetValue("DefaultUserName"))+"; registry-password-present="+(k.GetValue("DefaultPassword")!=null);});
+        Add("shell.policies.Run.RunOnce.restored",delegate{VerifyUser(s);return "PASS";});
+        Add("disabled.clean",delegate{VerifyDisabled(s);return "PASS";});
         return string.Join(Environment.NewLine,rows.ToArray());
     }
 }
