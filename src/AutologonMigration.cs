@@ -9,7 +9,7 @@ static class AutologonMigration
     private static readonly string[] Keys = ["AutoAdminLogon", "DefaultUserName", "DefaultDomainName", "AutoLogonCount"];
     private static string? consentFingerprint;
 
-    private static string T(Dictionary<string, object?> d, string k) => d.TryGetValue(k, out var a) ? Convert.ToString(a) ?? "" : "";
+    private static string Text(Dictionary<string, object?> d, string k) => d.TryGetValue(k, out var a) ? Convert.ToString(a) ?? "" : "";
     private static Dictionary<string, object?> State() => Workspace.Json.Deserialize<Dictionary<string, object?>>(File.ReadAllText(TerminalMode.State))!;
     private static void Save(Dictionary<string, object?> s) => TerminalMode.Save(s);
     /// <summary>
@@ -39,8 +39,8 @@ static class AutologonMigration
         {
             if (!File.Exists(TerminalMode.State)) return false;
             var s = State();
-            var id = T(s, "id");
-            var sid = T(s, "sid");
+            var id = Text(s, "id");
+            var sid = Text(s, "sid");
             if (!System.Text.RegularExpressions.Regex.IsMatch(id, "^[a-f0-9]{32}$") || s.GetValueOrDefault("created") is not true) return false;
             if (!string.Equals(Convert.ToString(w.GetValue("DefaultUserName")), TerminalMode.Account, StringComparison.OrdinalIgnoreCase)) return false;
             var domain = Convert.ToString(w.GetValue("DefaultDomainName"));
@@ -228,12 +228,12 @@ static class AutologonMigration
         var b = (Dictionary<string, object?>)s["autologonBackup"]!;
         // Stops a second restore from running, since the phase is saved as "restored" only after a
         // complete restore.
-        if (T(b, "phase") == "restored") return;
+        if (Text(b, "phase") == "restored") return;
         var values = (Dictionary<string, object?>)b["values"]!;
         var kinds = (Dictionary<string, object?>)b["kinds"]!;
-        var key = T(b, "key");
-        var user = T(values, "DefaultUserName");
-        var domain = T(values, "DefaultDomainName");
+        var key = Text(b, "key");
+        var user = Text(values, "DefaultUserName");
+        var domain = Text(values, "DefaultDomainName");
         // Backed-up secrets are checked before the key is opened for writing, so a missing secret
         // leaves the current sign-in exactly as it is.
         if ((Convert.ToBoolean(b["hadLsa"]) && !TerminalSecrets.Exists(key + ".lsa")) || (Convert.ToBoolean(b["hadRegistry"]) && !TerminalSecrets.Exists(key + ".registry")))
@@ -248,7 +248,7 @@ static class AutologonMigration
             if (currentUser != TerminalMode.Account || !string.Equals(currentDomain, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
                 throw new TerminalException("Autologon изменён другим администратором. Его настройка не перезаписана; защищённый backup сохранён.");
         }
-        var marker = "L$FenleRia." + T(s, "id");
+        var marker = "L$FenleRia." + Text(s, "id");
         var currentLsa = TerminalSecrets.Exists("DefaultPassword");
         if (currentLsa)
         {
@@ -285,18 +285,18 @@ static class AutologonMigration
             // A value that was absent in the backup is deleted, not written as empty, so the key
             // ends up as it was before.
             if (prior.GetValueOrDefault(name) is null) w.DeleteValue(name, false);
-            else if (!legacy) w.SetValue(name, Typed(prior[name], Enum.Parse<RegistryValueKind>(T(kinds, name)))!, Enum.Parse<RegistryValueKind>(T(kinds, name)));
+            else if (!legacy) w.SetValue(name, Typed(prior[name], Enum.Parse<RegistryValueKind>(Text(kinds, name)))!, Enum.Parse<RegistryValueKind>(Text(kinds, name)));
             else w.SetValue(name, prior[name] is double ? Typed(prior[name], RegistryValueKind.DWord)! : Convert.ToString(prior[name])!);
         }
         // A legacy entry that had sign-in enabled is restored with AutoAdminLogon at "0", because
         // no credential is put back for it.
-        if (legacy && T(prior, "AutoAdminLogon") == "1")
+        if (legacy && Text(prior, "AutoAdminLogon") == "1")
         {
             w.SetValue("AutoAdminLogon", "0");
             Log.Event("legacy previous autologon lacks backed-up credential; kept disabled for safe admin recovery");
         }
         else if (prior.GetValueOrDefault("AutoAdminLogon") is null) w.DeleteValue("AutoAdminLogon", false);
-        else w.SetValue("AutoAdminLogon", legacy ? Convert.ToString(prior["AutoAdminLogon"])! : Typed(prior["AutoAdminLogon"], Enum.Parse<RegistryValueKind>(T(kinds, "AutoAdminLogon")))!, legacy ? RegistryValueKind.String : Enum.Parse<RegistryValueKind>(T(kinds, "AutoAdminLogon")));
+        else w.SetValue("AutoAdminLogon", legacy ? Convert.ToString(prior["AutoAdminLogon"])! : Typed(prior["AutoAdminLogon"], Enum.Parse<RegistryValueKind>(Text(kinds, "AutoAdminLogon")))!, legacy ? RegistryValueKind.String : Enum.Parse<RegistryValueKind>(Text(kinds, "AutoAdminLogon")));
         b["phase"] = "restored";
         Save(s);
         Log.Event("autologon prior settings restored; legacy registry credential restored as protected LSA, not plaintext registry");

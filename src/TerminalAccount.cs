@@ -26,9 +26,9 @@ static class TerminalProfile
 static class HomeTerminal
 {
  [DllImport("advapi32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern bool CreateProcessWithLogonW(string user,string domain,string password,uint logonFlags,string application,StringBuilder commandLine,uint creationFlags,IntPtr environment,string directory,ref InteractiveLaunch.Startup startup,out InteractiveLaunch.ProcessInformation info);
- static string T(Dictionary<string,object> s,string k)=>s.TryGetValue(k,out var v)?Convert.ToString(v):"";
+ static string Text(Dictionary<string,object> s,string k)=>s.TryGetValue(k,out var v)?Convert.ToString(v):"";
  /// <summary>Copied once per state id; an existing copy is the pre-change snapshot and stays.</summary>
- public static void Backup(Dictionary<string,object> s){string dir=Path.Combine(Workspace.Folder,"terminal-backup",T(s,"id")),file=Path.Combine(dir,"profile-before.hiv");if(File.Exists(file))return;Directory.CreateDirectory(dir);File.Copy(Path.Combine(T(s,"profile"),"NTUSER.DAT"),file);}
+ public static void Backup(Dictionary<string,object> s){string dir=Path.Combine(Workspace.Folder,"terminal-backup",Text(s,"id")),file=Path.Combine(dir,"profile-before.hiv");if(File.Exists(file))return;Directory.CreateDirectory(dir);File.Copy(Path.Combine(Text(s,"profile"),"NTUSER.DAT"),file);}
  /// <summary>
  /// Starts the kiosk launcher as the terminal account with its profile (LOGON_WITH_PROFILE) on the
  /// interactive desktop through the Secondary Logon service, so no Windows sign-in is needed.
@@ -36,13 +36,13 @@ static class HomeTerminal
  public static void StartEnrollment(Dictionary<string,object> s)
  {
   TerminalMode.ValidateAccount(s);
-  string password=TerminalSecrets.Get("L$FenleRia."+T(s,"id"));
+  string password=TerminalSecrets.Get("L$FenleRia."+Text(s,"id"));
   var si=new InteractiveLaunch.Startup{cb=Marshal.SizeOf<InteractiveLaunch.Startup>(),desktop=@"winsta0\default"};
   if(!CreateProcessWithLogonW(TerminalMode.Account,Environment.MachineName,password,1,null,new StringBuilder("\""+Workspace.Exe+"\" --terminal-ui"),0,IntPtr.Zero,Workspace.Folder,ref si,out var pi))throw new Win32Exception();
   TerminalNative.CloseHandle(pi.thread);TerminalNative.CloseHandle(pi.process);Log.Event("terminal.enrollment launcher started pid="+pi.id);
  }
  /// <summary>The launcher keeps its device binding in the profile's %LOCALAPPDATA% once MAX was confirmed.</summary>
- public static bool EnrollmentReady(Dictionary<string,object> s)=>T(s,"profile")!=""&&File.Exists(Path.Combine(T(s,"profile"),"AppData","Local","Telrono","Workspace","device-binding.bin"));
+ public static bool EnrollmentReady(Dictionary<string,object> s)=>Text(s,"profile")!=""&&File.Exists(Path.Combine(Text(s,"profile"),"AppData","Local","Telrono","Workspace","device-binding.bin"));
  /// <summary>
  /// The own-SID controller of Home editions: ends, in this session only, the programs that
  /// ConfigureUser lists under DisallowRun in this account's hive.

@@ -7,7 +7,7 @@ static class TerminalTransaction
     /// <summary>
     /// A missing key yields "", so callers treat "absent" and "empty" the same.
     /// </summary>
-    static string T(Dictionary<string,object> s,string k){object v; return s.TryGetValue(k,out v)?Convert.ToString(v):"";}
+    static string Text(Dictionary<string,object> s,string k){object v; return s.TryGetValue(k,out v)?Convert.ToString(v):"";}
     public static void Atomic(string path,string text)
     {
         // The temp file sits next to the target so the replacing move stays on one volume. The
@@ -56,15 +56,15 @@ static class TerminalTransaction
     {
         // Archiving happens only for a clean disable with no recorded SID and no terminal account.
         // In every other case the state file stays in place.
-        if(T(s,"transactionPhase")!="disabled-clean"||T(s,"sid")!=""||Flags().HasValue) return;
-        string dir=Path.Combine(Workspace.Folder,"terminal-backup",T(s,"id")); Directory.CreateDirectory(dir);
+        if(Text(s,"transactionPhase")!="disabled-clean"||Text(s,"sid")!=""||Flags().HasValue) return;
+        string dir=Path.Combine(Workspace.Folder,"terminal-backup",Text(s,"id")); Directory.CreateDirectory(dir);
         // The state is copied into the backup folder before the state file is deleted, so a failed
         // copy keeps the original.
         Atomic(Path.Combine(dir,"disabled-state.json"),Workspace.Json.Serialize(s)); File.Delete(TerminalMode.State);
     }
     public static void BackupGlobal(Dictionary<string,object> s)
     {
-        string dir=Path.Combine(Workspace.Folder,"terminal-backup",T(s,"id")); Directory.CreateDirectory(dir);
+        string dir=Path.Combine(Workspace.Folder,"terminal-backup",Text(s,"id")); Directory.CreateDirectory(dir);
         // Each backup file is written only if it does not yet exist. A retried apply keeps the
         // first, pre-change snapshot instead of capturing already modified values.
         using(RegistryKey wl=Registry.LocalMachine.OpenSubKey(WL)){string path=Path.Combine(dir,"global-shell-before.txt");if(!File.Exists(path))Atomic(path,Convert.ToString(wl.GetValue("Shell")));}
@@ -103,24 +103,24 @@ static class TerminalTransaction
     }
     internal static string OwnProfile(Dictionary<string,object> s)
     {
-        if(T(s,"sid")=="")return "";
+        if(Text(s,"sid")=="")return "";
         TerminalMode.ValidateAccount(s);
-        using(RegistryKey profile=Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\"+T(s,"sid")))
+        using(RegistryKey profile=Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\"+Text(s,"sid")))
         { string p=profile==null?null:Environment.ExpandEnvironmentVariables(Convert.ToString(profile.GetValue("ProfileImagePath"))); if(string.IsNullOrEmpty(p))return "";p=Path.GetFullPath(p);
             // A ProfileList path that differs from the stored profile aborts the operation, so
             // another user's hive is never touched.
-            if(T(s,"profile")!=""&&!string.Equals(p,Path.GetFullPath(T(s,"profile")),StringComparison.OrdinalIgnoreCase))throw new TerminalException("SID ProfileList отличается от state; чужой профиль не изменён.");return p;
+            if(Text(s,"profile")!=""&&!string.Equals(p,Path.GetFullPath(Text(s,"profile")),StringComparison.OrdinalIgnoreCase))throw new TerminalException("SID ProfileList отличается от state; чужой профиль не изменён.");return p;
         }
     }
     static void Hive(Dictionary<string,object> s,Action<RegistryKey> action)
     {
         string profile=OwnProfile(s);if(profile=="")return;
         if(!File.Exists(Path.Combine(profile,"NTUSER.DAT")))throw new TerminalException("Terminal profile hive отсутствует; rollback не подтверждён.");
-        string mount=T(s,"sid"); bool loaded=false;
+        string mount=Text(s,"sid"); bool loaded=false;
         // 0x80000003 is HKEY_USERS. The hive is loaded only when it is not already mounted under
         // the SID, for example when the user is logged off. RegLoadKey needs the restore and
         // backup privileges.
-        using(RegistryKey own=Registry.Users.OpenSubKey(mount)) if(own==null){TerminalNative.Privilege("SeRestorePrivilege");TerminalNative.Privilege("SeBackupPrivilege");mount="TelronoInspect-"+T(s,"id");int r=TerminalNative.RegLoadKey(new IntPtr(unchecked((int)0x80000003)),mount,Path.Combine(profile,"NTUSER.DAT"));if(r!=0)throw new System.ComponentModel.Win32Exception(r);loaded=true;}
+        using(RegistryKey own=Registry.Users.OpenSubKey(mount)) if(own==null){TerminalNative.Privilege("SeRestorePrivilege");TerminalNative.Privilege("SeBackupPrivilege");mount="TelronoInspect-"+Text(s,"id");int r=TerminalNative.RegLoadKey(new IntPtr(unchecked((int)0x80000003)),mount,Path.Combine(profile,"NTUSER.DAT"));if(r!=0)throw new System.ComponentModel.Win32Exception(r);loaded=true;}
         try{using(RegistryKey root=Registry.Users.OpenSubKey(mount,true))action(root);}
         finally{if(loaded){int r=TerminalNative.RegUnLoadKey(new IntPtr(unchecked((int)0x80000003)),mount);if(r!=0)throw new System.ComponentModel.Win32Exception(r);}}
     }
@@ -145,7 +145,7 @@ static class TerminalTransaction
         if(!s.ContainsKey("userValuesBefore"))return false;var data=(Dictionary<string,object>)s["userValuesBefore"];
         // A null baseline deletes the value, ignoring a value that is already missing.
         // CreateSubKey recreates parent keys that apply may have removed.
-        Hive(s,delegate(RegistryKey root){foreach(var item in data.Where(p=>p.Key!="runOnceNames")){string[] parts=item.Key.Split(new[]{'|'});var b=(Dictionary<string,object>)item.Value;using(RegistryKey key=root.CreateSubKey(parts[0])){if(b["value"]==null)key.DeleteValue(parts[1],false);else{RegistryValueKind k=(RegistryValueKind)Enum.Parse(typeof(RegistryValueKind),T(b,"kind"));key.SetValue(parts[1],Typed(b["value"],k),k);}}}});return true;
+        Hive(s,delegate(RegistryKey root){foreach(var item in data.Where(p=>p.Key!="runOnceNames")){string[] parts=item.Key.Split(new[]{'|'});var b=(Dictionary<string,object>)item.Value;using(RegistryKey key=root.CreateSubKey(parts[0])){if(b["value"]==null)key.DeleteValue(parts[1],false);else{RegistryValueKind k=(RegistryValueKind)Enum.Parse(typeof(RegistryValueKind),Text(b,"kind"));key.SetValue(parts[1],Typed(b["value"],k),k);}}}});return true;
     }
     static void VerifyUser(Dictionary<string,object> s)
     {
@@ -185,10 +185,10 @@ static class TerminalTransaction
                 if(wl.GetValue("DefaultPassword")!=null)throw new TerminalException("Rollback verify: plaintext registry credential не допустим.");var backup=(Dictionary<string,object>)value;
                 // When the prior autologon belonged to this tool, the expected values come from
                 // "previous" instead of the backup.
-                if(T(backup,"phase")!="restored")throw new TerminalException("Rollback verify: предыдущий autologon не восстановлен.");bool owned=Convert.ToBoolean(backup["ownedPrior"]);var expected=(Dictionary<string,object>)(owned?s["previous"]:backup["values"]);
+                if(Text(backup,"phase")!="restored")throw new TerminalException("Rollback verify: предыдущий autologon не восстановлен.");bool owned=Convert.ToBoolean(backup["ownedPrior"]);var expected=(Dictionary<string,object>)(owned?s["previous"]:backup["values"]);
                 // In that case a stored AutoAdminLogon of "1" is expected as "0", because
                 // autologon for the terminal must stay off after rollback.
-                foreach(string n in new[]{"AutoAdminLogon","DefaultUserName","DefaultDomainName","AutoLogonCount"}){string ev=T(expected,n);if(owned&&n=="AutoAdminLogon"&&ev=="1")ev="0";if(Convert.ToString(wl.GetValue(n))!=ev)throw new TerminalException("Rollback verify: Winlogon "+n+" не восстановлен.");}
+                foreach(string n in new[]{"AutoAdminLogon","DefaultUserName","DefaultDomainName","AutoLogonCount"}){string ev=Text(expected,n);if(owned&&n=="AutoAdminLogon"&&ev=="1")ev="0";if(Convert.ToString(wl.GetValue(n))!=ev)throw new TerminalException("Rollback verify: Winlogon "+n+" не восстановлен.");}
                 // An LSA secret should exist only when a foreign prior autologon had a password in
                 // LSA or in the registry.
                 bool secret=!owned&&(Convert.ToBoolean(backup["hadLsa"])||Convert.ToBoolean(backup["hadRegistry"]));
@@ -197,13 +197,13 @@ static class TerminalTransaction
                 {
                     // The restored secret must equal the saved copy taken from whichever source
                     // held it.
-                    string source=T(backup,"key")+(Convert.ToBoolean(backup["hadLsa"])?".lsa":".registry"); if(TerminalSecrets.Get("DefaultPassword")!=TerminalSecrets.Get(source))throw new TerminalException("Rollback verify: защищённый LSA secret не совпадает с backup.");
+                    string source=Text(backup,"key")+(Convert.ToBoolean(backup["hadLsa"])?".lsa":".registry"); if(TerminalSecrets.Get("DefaultPassword")!=TerminalSecrets.Get(source))throw new TerminalException("Rollback verify: защищённый LSA secret не совпадает с backup.");
                 }
             }
             else
             {
                 if(Convert.ToString(wl.GetValue("DefaultUserName"))==TerminalMode.Account&&Convert.ToString(wl.GetValue("AutoAdminLogon"))=="1")throw new TerminalException("Rollback verify: terminal autologon ещё включён.");
-                object previous; if(s.TryGetValue("previous",out previous)){var expected=(Dictionary<string,object>)previous;foreach(string n in new[]{"AutoAdminLogon","DefaultUserName","DefaultDomainName","AutoLogonCount"})if(Convert.ToString(wl.GetValue(n))!=T(expected,n))throw new TerminalException("Rollback verify: прежний autologon изменён до шага migration.");}
+                object previous; if(s.TryGetValue("previous",out previous)){var expected=(Dictionary<string,object>)previous;foreach(string n in new[]{"AutoAdminLogon","DefaultUserName","DefaultDomainName","AutoLogonCount"})if(Convert.ToString(wl.GetValue(n))!=Text(expected,n))throw new TerminalException("Rollback verify: прежний autologon изменён до шага migration.");}
                 object presence; if(s.TryGetValue("autologonPresenceBefore",out presence)){var expected=(Dictionary<string,object>)presence;if(Convert.ToBoolean(expected["registry"])!=(wl.GetValue("DefaultPassword")!=null)||Convert.ToBoolean(expected["lsa"])!=TerminalSecrets.Exists("DefaultPassword"))throw new TerminalException("Rollback verify: исходное наличие secret изменилось.");}
             }
         }
@@ -218,9 +218,9 @@ static class TerminalTransaction
             // disabled and standard before the profile is checked.
             TerminalMode.ValidateAccount(s); if((flags.Value&2)==0||!TerminalAccountCheck.Standard())throw new TerminalException("Rollback verify: terminal account активна или Administrator."); VerifyUser(s);
         }
-        if(T(s,"sid")!=""&&!TerminalTasks.Absent(s))throw new TerminalException("Rollback verify: watchdog task осталась.");
+        if(Text(s,"sid")!=""&&!TerminalTasks.Absent(s))throw new TerminalException("Rollback verify: watchdog task осталась.");
         VerifyAutologon(s);
-        string global=Path.Combine(Workspace.Folder,"terminal-backup",T(s,"id"),"global-public-before.json");
+        string global=Path.Combine(Workspace.Folder,"terminal-backup",Text(s,"id"),"global-public-before.json");
         // The current global values are serialized the same way as the saved file, so equal text
         // means nothing changed.
         if(File.Exists(global)&&File.ReadAllText(global)!=Workspace.Json.Serialize(PublicGlobal()))throw new TerminalException("Rollback verify: global administrator shell/logon policy изменились; чужая policy не перезаписывается.");
@@ -228,14 +228,14 @@ static class TerminalTransaction
     }
     public static string Probe(Dictionary<string,object> s)
     {
-        var rows=new List<string>{"transaction.phase="+T(s,"transactionPhase"),"apply.step="+T(s,"applyStep"),"marker.present="+File.Exists(TerminalMode.Marker)};
+        var rows=new List<string>{"transaction.phase="+Text(s,"transactionPhase"),"apply.step="+Text(s,"applyStep"),"marker.present="+File.Exists(TerminalMode.Marker)};
         // Each probe is isolated. A throwing check becomes UNKNOWN with its HRESULT instead of
         // aborting the report.
         Action<string,Func<string>> Add=delegate(string name,Func<string> f){try{rows.Add(name+"="+f());}catch(Exception e){rows.Add(name+"=UNKNOWN HRESULT=0x"+e.HResult.ToString("X8"));}};
         Add("terminal.account",delegate{var f=Flags();return f==null?"absent":"exists; disabled="+((f.Value&2)!=0);});
-        Add("terminal.localLSA",delegate{return TerminalSecrets.Exists("L$FenleRia."+T(s,"id")).ToString();});
+        Add("terminal.localLSA",delegate{return TerminalSecrets.Exists("L$FenleRia."+Text(s,"id")).ToString();});
         Add("terminal.profile",delegate{string p=OwnProfile(s);return p==""?"absent":"ProfileList present; hive="+File.Exists(Path.Combine(p,"NTUSER.DAT"));});
-        Add("watchdog.tasks.absent",delegate{return T(s,"sid")==""?"UNKNOWN":TerminalTasks.Absent(s).ToString();});Add("autologon.LSA.present",delegate{return TerminalSecrets.Exists("DefaultPassword").ToString();});
+        Add("watchdog.tasks.absent",delegate{return Text(s,"sid")==""?"UNKNOWN":TerminalTasks.Absent(s).ToString();});Add("autologon.LSA.present",delegate{return TerminalSecrets.Exists("DefaultPassword").ToString();});
         Add("autologon",delegate{using(RegistryKey k=Registry.LocalMachine.OpenSubKey(WL))return "AutoAdminLogon="+Convert.ToString(k.GetValue("AutoAdminLogon"))+"; account="+Convert.ToString(k.GetValue("DefaultUserName"))+"; registry-password-present="+(k.GetValue("DefaultPassword")!=null);});
         Add("shell.policies.Run.RunOnce.restored",delegate{VerifyUser(s);return "PASS";});
         Add("disabled.clean",delegate{VerifyDisabled(s);return "PASS";});
