@@ -26,9 +26,8 @@ static class TerminalProfile
 static class HomeTerminal
 {
  [DllImport("advapi32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern bool CreateProcessWithLogonW(string user,string domain,string password,uint logonFlags,string application,StringBuilder commandLine,uint creationFlags,IntPtr environment,string directory,ref InteractiveLaunch.Startup startup,out InteractiveLaunch.ProcessInformation info);
- static string Text(Dictionary<string,object> s,string k)=>s.TryGetValue(k,out var v)?Convert.ToString(v):"";
  /// <summary>Copied once per state id; an existing copy is the pre-change snapshot and stays.</summary>
- public static void Backup(Dictionary<string,object> s){string dir=Path.Combine(Workspace.Folder,"terminal-backup",Text(s,"id")),file=Path.Combine(dir,"profile-before.hiv");if(File.Exists(file))return;Directory.CreateDirectory(dir);File.Copy(Path.Combine(Text(s,"profile"),"NTUSER.DAT"),file);}
+ public static void Backup(Dictionary<string,object> s){string dir=Path.Combine(Workspace.Folder,"terminal-backup",TerminalMode.Text(s,"id")),file=Path.Combine(dir,"profile-before.hiv");if(File.Exists(file))return;Directory.CreateDirectory(dir);File.Copy(Path.Combine(TerminalMode.Text(s,"profile"),"NTUSER.DAT"),file);}
  /// <summary>
  /// Starts the kiosk launcher as the terminal account with its profile (LOGON_WITH_PROFILE) on the
  /// interactive desktop through the Secondary Logon service, so no Windows sign-in is needed.
@@ -36,13 +35,13 @@ static class HomeTerminal
  public static void StartEnrollment(Dictionary<string,object> s)
  {
   TerminalMode.ValidateAccount(s);
-  string password=TerminalSecrets.Get("L$FenleRia."+Text(s,"id"));
+  string password=TerminalSecrets.Get("L$FenleRia."+TerminalMode.Text(s,"id"));
   var si=new InteractiveLaunch.Startup{cb=Marshal.SizeOf<InteractiveLaunch.Startup>(),desktop=@"winsta0\default"};
   if(!CreateProcessWithLogonW(TerminalMode.Account,Environment.MachineName,password,1,null,new StringBuilder("\""+Workspace.Exe+"\" --terminal-ui"),0,IntPtr.Zero,Workspace.Folder,ref si,out var pi))throw new Win32Exception();
   TerminalNative.CloseHandle(pi.thread);TerminalNative.CloseHandle(pi.process);Log.Event("terminal.enrollment launcher started pid="+pi.id);
  }
  /// <summary>The launcher keeps its device binding in the profile's %LOCALAPPDATA% once MAX was confirmed.</summary>
- public static bool EnrollmentReady(Dictionary<string,object> s)=>Text(s,"profile")!=""&&File.Exists(Path.Combine(Text(s,"profile"),"AppData","Local","Telrono","Workspace","device-binding.bin"));
+ public static bool EnrollmentReady(Dictionary<string,object> s)=>TerminalMode.Text(s,"profile")!=""&&File.Exists(Path.Combine(TerminalMode.Text(s,"profile"),"AppData","Local","Telrono","Workspace","device-binding.bin"));
  /// <summary>
  /// The own-SID controller of Home editions: ends, in this session only, the programs that
  /// ConfigureUser lists under DisallowRun in this account's hive.
@@ -92,7 +91,6 @@ static class TerminalTasks
 static class TerminalAutologon
 {
  const string WL=@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
- static Dictionary<string,object> State()=>Workspace.Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(TerminalMode.State));
  static bool Prepared=>File.Exists(TerminalMode.Marker)&&File.Exists(TerminalMode.State);
  static bool BootReady(Dictionary<string,object> s)=>s.TryGetValue("bootReady",out var b)&&Convert.ToBoolean(b);
  static object V(string name){using var w=Registry.LocalMachine.OpenSubKey(WL);return w.GetValue(name);}
@@ -119,14 +117,14 @@ static class TerminalAutologon
  {
   if(!Workspace.Admin)throw new UnauthorizedAccessException();
   if(!Prepared)throw new TerminalException("Terminal Mode не подготовлен: сначала «Включить Terminal Mode».");
-  var s=State();TerminalMode.ValidateAccount(s);
+  var s=TerminalMode.Read();TerminalMode.ValidateAccount(s);
   // A sign-in that is not this program's is never taken over here; Enable asks for consent first.
   if(AutologonMigration.Exists()&&!AutologonMigration.IsOwned())throw new TerminalException("Настроен чужой автоматический вход; он не перезаписан. Откройте «Диагностика autologon».");
   await Task.Run(()=>Write(s));
   Verify(s);s["bootReady"]=true;TerminalMode.Save(s);Log.Event("autologon repair PASS bootReady=true");
  }
  public static void Verify(Dictionary<string,object> s){foreach(var c in Checks(s))if(!Pass(c.Pass))throw new TerminalException("Автоматический вход не подтверждён: "+c.Name+" — FAIL. Нажмите «Исправить автоматический вход».");}
- public static bool Ready(){try{Verify(State());return true;}catch{return false;}}
+ public static bool Ready(){try{Verify(TerminalMode.Read());return true;}catch{return false;}}
  /// <summary>
  /// Puts the values back when Windows has reset them, only for a prepared, boot-ready state and never
  /// over a sign-in that is not this program's; everything else is logged and left as it is.
@@ -136,7 +134,7 @@ static class TerminalAutologon
   try
   {
    if(!Prepared){Log.Event("autologon.refresh skipped: terminal mode not prepared");return;}
-   var s=State();if(!BootReady(s)){Log.Event("autologon.refresh skipped: bootReady=false");return;}
+   var s=TerminalMode.Read();if(!BootReady(s)){Log.Event("autologon.refresh skipped: bootReady=false");return;}
    if(AutologonMigration.Exists()&&!AutologonMigration.IsOwned()){Log.Event("autologon.refresh skipped: foreign autologon kept");return;}
    if(Checks(s).All(c=>Pass(c.Pass))){Log.Event("autologon.refresh PASS unchanged");return;}
    Write(s);Verify(s);Log.Event("autologon.refresh values restored");
@@ -147,7 +145,7 @@ static class TerminalAutologon
  {
   if(!Workspace.Admin)return "Self-test автоматического входа требует подтверждения администратора (UAC).";
   if(!Prepared)return "Terminal Mode не подготовлен: "+(File.Exists(TerminalMode.State)?"":"state отсутствует; ")+(File.Exists(TerminalMode.Marker)?"":"marker отсутствует; ")+"автоматический вход не настраивается.";
-  var s=State();
+  var s=TerminalMode.Read();
   return string.Join(Environment.NewLine,Checks(s).Select(c=>c.Name+": "+(Pass(c.Pass)?"PASS":"FAIL")));
  }
 }

@@ -17,8 +17,8 @@ static class TerminalMode
  const string Winlogon="SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon";
  public static string State=>Path.Combine(Workspace.Folder,"terminal-state.json");
  public static string Marker=>Path.Combine(Workspace.Folder,"terminal.enabled");
- static Dictionary<string,object> Read(){return Workspace.Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(State));} internal static void Save(Dictionary<string,object>s)=>TerminalTransaction.Atomic(State,Workspace.Json.Serialize(s));
- static string Text(Dictionary<string,object>s,string k)=>s.ContainsKey(k)?Convert.ToString(s[k]):"";
+ internal static Dictionary<string,object> Read(){return Workspace.Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(State));} internal static void Save(Dictionary<string,object>s)=>TerminalTransaction.Atomic(State,Workspace.Json.Serialize(s));
+ internal static string Text(Dictionary<string,object>s,string k)=>s.ContainsKey(k)?Convert.ToString(s[k]):"";
  public static bool IsTerminalUser{get{try{return File.Exists(State)&&WindowsIdentity.GetCurrent().User.Value==Text(Read(),"sid");}catch{return false;}}}
  public static string Edition{get{using var k=Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");return Convert.ToString(k?.GetValue("EditionID"));}}
  public static bool IsHome=>new[]{"Core","CoreN","CoreSingleLanguage","CoreCountrySpecific"}.Contains(Edition);
