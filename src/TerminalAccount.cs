@@ -93,15 +93,15 @@ static class TerminalAutologon
  const string WL=@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
  static bool Prepared=>File.Exists(TerminalMode.Marker)&&File.Exists(TerminalMode.State);
  static bool BootReady(Dictionary<string,object> s)=>s.TryGetValue("bootReady",out var b)&&Convert.ToBoolean(b);
- static object V(string name){using var w=Registry.LocalMachine.OpenSubKey(WL);return w.GetValue(name);}
+ static object Winlogon(string name){using var w=Registry.LocalMachine.OpenSubKey(WL);return w.GetValue(name);}
  static List<(string Name,Func<bool> Pass)> Checks(Dictionary<string,object> s)
  {
   string own="L$FenleRia."+Convert.ToString(s["id"]);
-  return [("Winlogon AutoAdminLogon=1",()=>Convert.ToString(V("AutoAdminLogon"))=="1"),
-   ("Winlogon DefaultUserName="+TerminalMode.Account,()=>Convert.ToString(V("DefaultUserName"))==TerminalMode.Account),
-   ("Winlogon DefaultDomainName="+Environment.MachineName,()=>string.Equals(Convert.ToString(V("DefaultDomainName")),Environment.MachineName,StringComparison.OrdinalIgnoreCase)),
-   ("Winlogon AutoLogonCount отсутствует",()=>V("AutoLogonCount")==null),
-   ("Winlogon без plaintext DefaultPassword",()=>V("DefaultPassword")==null),
+  return [("Winlogon AutoAdminLogon=1",()=>Convert.ToString(Winlogon("AutoAdminLogon"))=="1"),
+   ("Winlogon DefaultUserName="+TerminalMode.Account,()=>Convert.ToString(Winlogon("DefaultUserName"))==TerminalMode.Account),
+   ("Winlogon DefaultDomainName="+Environment.MachineName,()=>string.Equals(Convert.ToString(Winlogon("DefaultDomainName")),Environment.MachineName,StringComparison.OrdinalIgnoreCase)),
+   ("Winlogon AutoLogonCount отсутствует",()=>Winlogon("AutoLogonCount")==null),
+   ("Winlogon без plaintext DefaultPassword",()=>Winlogon("DefaultPassword")==null),
    ("LSA DefaultPassword совпадает с "+own,()=>TerminalSecrets.Exists("DefaultPassword")&&TerminalSecrets.Get("DefaultPassword")==TerminalSecrets.Get(own)),
    ("LogonUserW "+TerminalMode.Account,()=>{TerminalNative.Prove(TerminalSecrets.Get(own));return true;})];
  }
